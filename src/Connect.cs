@@ -365,8 +365,8 @@ namespace cnvs8addin {
             //--- Activate foreground window ---
             long                    win_hwnd, active_hwnd;
 
-            active_hwnd = _applicationObject.ActiveWindow.HWnd;
-            win_hwnd = (vsDocument != null) ? vsDocument.ActiveWindow.HWnd : 0;
+            active_hwnd = (long)_applicationObject.ActiveWindow.HWnd;
+            win_hwnd = (vsDocument != null) ? (long)vsDocument.ActiveWindow.HWnd : 0;
             cn_bringwindowtotop(win_hwnd);
         }
 
@@ -408,7 +408,8 @@ namespace cnvs8addin {
                 mszLine += chars[ i ];
                 }
 
-                WaitForData(theSockId.m_currentSocket);
+                if (iRx > 0)    // 0 bytes: the peer has closed the connection
+                    WaitForData(theSockId.m_currentSocket);
             } catch(ObjectDisposedException ) {
 				System.Diagnostics.Debugger.Log(0, "1", "\nOnDataReceived: Socket has been closed\n");
             } catch(System.Net.Sockets.SocketException se) {
@@ -710,7 +711,8 @@ namespace cnvs8addin {
                 System.String                       szData = new System.String(chars);
 
 				//continue to receive...
-				WaitForClientData();
+				if (iRx > 0)    // 0 bytes: the peer has closed the connection
+					WaitForClientData();
 		    } catch (ObjectDisposedException ) {
 				System.Diagnostics.Debugger.Log(0, "1", "\nOnDataReceived: Socket has been closed\n");
 		    } catch (System.Net.Sockets.SocketException se) {
