@@ -1,0 +1,161 @@
+namespace cnvs8addin.Tests {
+	using System;
+	using System.IO;
+	using System.Linq;
+	using System.Net;
+	using System.Net.Sockets;
+	using System.Runtime.InteropServices;
+	using System.Text;
+	using System.Threading;
+	using VisualStudioStandIn;
+	using Xunit;
+
+	// The add-in as the Visual Studio stand-in drives it, with the test as the peer program on its fixed ports.
+	public class HostJobTests : IDisposable
+	{
+		[DllImport("user32")]
+		private static extern int GetForegroundWindow();
+
+		private readonly Host host = new Host();
+		private readonly TcpListener peer = new TcpListener(IPAddress.Loopback, 13680);
+		private Socket connection;
+		private readonly string file = Path.GetTempFileName();
+
+		public HostJobTests()
+		{
+			File.WriteAllText(file, "hello\nreturn counter;\n\tab\tcd\n");
+			peer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			peer.Start();
+			host.Load(Host.AddInBeside("cnvs8addin.AddIn"));
+			host.Start();
+		}
+
+		public void Dispose()
+		{
+			host.Shutdown();
+			connection?.Close();
+			peer.Stop();
+			File.Delete(file);
+		}
+
+		// The next line the add-in sends to the peer.
+		private string Received()
+		{
+			if (connection == null) {
+				connection = peer.AcceptSocket();
+				connection.ReceiveTimeout = 10000;
+			}
+			StringBuilder line = new StringBuilder();
+			byte[] one = new byte[1];
+			while (connection.Receive(one) == 1 && one[0] != '\n')
+				line.Append((char)one[0]);
+			return line.ToString();
+		}
+
+		// Sends the messages on one connection to the add-in, then closes it.
+		private static void Send(params string[] messages)
+		{
+			using (TcpClient client = new TcpClient("127.0.0.1", 13695)) {
+				byte[] bytes = Encoding.ASCII.GetBytes(string.Concat(messages));
+				client.GetStream().Write(bytes, 0, bytes.Length);
+			}
+		}
+
+		private static void WaitFor(Func<bool> done)
+		{
+			DateTime end = DateTime.Now.AddSeconds(10);
+			while (!done()) {
+				Assert.True(DateTime.Now < end, "timed out");
+				Thread.Sleep(20);
+			}
+		}
+
+		private bool CursorAt(int line, int column)
+		{
+			VsDocument active = host.dte.documents.Active;
+			return active != null && active.FullName == file && active.selection.CurrentLine == line && active.selection.CurrentColumn == column;
+		}
+
+		[Fact]
+		public void SetUpMakesTheToolbarWithFourButtonsAndPictures()
+		{
+			VsCommandBar toolbar = host.dte.commandBars.bars["cnvs8addin"];
+
+			Assert.Equal(new[] { "codenav", "retrieve", "powergrep", "grep" }, toolbar.buttons.Select(button => button.Caption));
+			Assert.All(toolbar.buttons, button => Assert.NotNull(button.Picture));
+		}
+
+		[Fact]
+		public void OpenMessageOpensTheFileAtLineAndColumnPlusOneInFront()
+		{
+			Send("open\nFULLPATH\n" + file + "\nPOSITION\n2.5\n\n");
+
+			WaitFor(() => CursorAt(2, 6));
+			Assert.Equal(host.dte.documents.Active.window.HWnd.ToInt32(), GetForegroundWindow());
+		}
+
+		[Fact]
+		public void OpenMessagePositionForms()
+		{
+			Send("open\nFULLPATH\n" + file + "\nPOSITION\n12\n\n");
+			WaitFor(() => CursorAt(12, 1));
+			Send("open\nFULLPATH\n" + file + "\n\n");
+			WaitFor(() => CursorAt(1, 1));
+			Send("open\r\nFULLPATH\r\n" + file + "\r\nPOSITION\r\n3.4\r\n\r\n");
+			WaitFor(() => CursorAt(3, 5));
+		}
+
+		[Fact]
+		public void OpenMessageAddsAProjectToTheSolutionOnce()
+		{
+			string project = Path.Combine(Path.GetTempPath(), "peer.csproj");
+
+			Send("open\nFULLPATH\n" + project + "\n\n", "open\nFULLPATH\n" + project + "\n\n", "open\nFULLPATH\n" + file + "\n\n");
+
+			WaitFor(() => CursorAt(1, 1));
+			Assert.Equal(new[] { project }, host.dte.solution.projects.Select(p => p.FullName));
+		}
+
+		[Fact]
+		public void CodenavSendsTheCursorsLocation()
+		{
+			host.Open(file, 2, 3, "");
+			host.Click("codenav");
+
+			Assert.Equal("edit-file {" + file + "} 2.2", Received());
+		}
+
+		[Fact]
+		public void SearchCommandsSendTheSelectionOrTheWordUnderTheCursor()
+		{
+			host.Click("powergrep"); // no active document: nothing is sent
+			host.Open(file, 1, 1, "  some text ");
+			host.Click("retrieve");
+			host.Open(file, 3, 9, "");
+			host.Click("grep");
+
+			Assert.Equal("retrieve {some text}", Received());
+			Assert.Equal("grep {cd}", Received());
+		}
+
+		[Fact]
+		public void RepliesFromThePeerAreReadAndLaterCommandsArrive()
+		{
+			host.Open(file, 2, 8, "");
+			host.Click("grep");
+			Assert.Equal("grep {counter}", Received());
+
+			connection.Send(Encoding.ASCII.GetBytes("ok\n"));
+			host.Click("retrieve");
+			Assert.Equal("retrieve {counter}", Received());
+		}
+
+		[Fact]
+		public void ShutdownClosesTheListeningPort()
+		{
+			host.Shutdown();
+
+			Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 13695));
+		}
+	}
+}
