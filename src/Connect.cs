@@ -408,8 +408,10 @@ namespace cnvs8addin {
                 mszLine += chars[ i ];
                 }
 
-                if (iRx > 0)    // 0 bytes: the peer has closed the connection
+                if (iRx > 0)
                     WaitForData(theSockId.m_currentSocket);
+                else    // 0 bytes: the peer has closed the connection, so close ours
+                    theSockId.m_currentSocket.Close();
             } catch(ObjectDisposedException ) {
 				System.Diagnostics.Debugger.Log(0, "1", "\nOnDataReceived: Socket has been closed\n");
             } catch(System.Net.Sockets.SocketException se) {

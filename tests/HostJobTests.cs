@@ -52,12 +52,15 @@ namespace cnvs8addin.Tests {
 			return line.ToString();
 		}
 
-		// Sends the messages on one connection to the add-in, then closes it.
+		// Sends the messages on one connection to the add-in, closes it, and waits for the add-in to close its end.
 		private static void Send(params string[] messages)
 		{
 			using (TcpClient client = new TcpClient("127.0.0.1", 13695)) {
 				byte[] bytes = Encoding.ASCII.GetBytes(string.Concat(messages));
 				client.GetStream().Write(bytes, 0, bytes.Length);
+				client.Client.Shutdown(SocketShutdown.Send);
+				client.ReceiveTimeout = 10000;
+				Assert.Equal(0, client.GetStream().Read(bytes, 0, 1));
 			}
 		}
 
