@@ -67,6 +67,8 @@ namespace cnvs8addin {
         private int                             mCNPort = 13680;
         private string                          mszLine = "";
         private string                          mszData = "";
+        //Decodes the received bytes; it keeps a character whose bytes arrive in separate receives
+        private System.Text.Decoder             mDecoder = System.Text.Encoding.UTF8.GetDecoder();
 
         //Creates a class which is a dictionary that maps a key to a value. 
         private class                           CNCommand : Dictionary<string, string> {
@@ -182,6 +184,8 @@ namespace cnvs8addin {
         /// <seealso class='IDTExtensibility2' />
         public void OnDisconnection(ext_DisconnectMode disconnectMode, ref Array custom)
         {
+            CloseSockets();
+            CloseClientSocket();
         }
 
         /// <summary>Implements the OnAddInsUpdate method of the IDTExtensibility2 interface. Receives notification when the collection of Add-ins has changed.</summary>
@@ -215,6 +219,7 @@ namespace cnvs8addin {
                     //inform code-navigator that cncommand.vs is listening
     				UpdateControls(true);
                 } catch(System.Net.Sockets.SocketException se) {
+						m_mainSocket.Close();
 						msg += "\n" + se.Message;
 						mPort++;
                         continue;
@@ -248,10 +253,10 @@ namespace cnvs8addin {
 		    try {
 				//Here we complete/end the BeginAccept() asynchronous call by calling EndAccept() - which 
 				//returns the reference to a new Socket object
-				m_workerSocket[m_clientCount] = m_mainSocket.EndAccept(asyn);
+				m_workerSocket[m_clientCount % MAX_CLIENTS] = m_mainSocket.EndAccept(asyn);
 
 				//Now increment the client count
-				WaitForData(m_workerSocket[m_clientCount]);
+				WaitForData(m_workerSocket[m_clientCount % MAX_CLIENTS]);
 				m_clientCount++;
 				string msg = "Client # " + m_clientCount + " connected";
 
@@ -380,14 +385,14 @@ namespace cnvs8addin {
 				//end receive...
 				iRx = theSockId.m_currentSocket.EndReceive(asyn);
 				char[]				    chars = new char[iRx +  1];
-				System.Text.Decoder	    d = System.Text.Encoding.UTF8.GetDecoder();
+				System.Text.Decoder	    d = mDecoder;
 				int					    charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
 
             //Process block; ignore \r;
             //append data to current line; if end of line then command and reset;
             for (int i = 0; i < charLen; i++) {
                 if (chars[ i ] == '\n') {
-                    if (mszLine.Length <= 1) {
+                    if (mszLine.Length == 0) {
                         //No data in line then executed
                         try {
                             ExecuteCnCommand();
@@ -430,7 +435,7 @@ namespace cnvs8addin {
 		    {
 			    m_mainSocket.Close();
 		    }
-		    for (int i = 0; i < m_clientCount; i++)
+		    for (int i = 0; i < m_clientCount && i < MAX_CLIENTS; i++)
 		    {
                 if(m_workerSocket[ i ] != null)
 			    {
@@ -504,7 +509,7 @@ namespace cnvs8addin {
         // search for beginning of word
         Boolean        isAlphanum(char ch) {
             if( (ch >= '0' && ch <= '9') ||
-                (ch >= 'A') ) {
+                (ch >= 'A' && (char.IsLetter(ch) || ch == '_')) ) {
                 return(true);
             }
             return(false);
@@ -550,7 +555,7 @@ namespace cnvs8addin {
                         start--;
                         if (start < 0)
                             start = 0;
-                        if ((i < szLine.Length-2) && isAlphanum(szLine[start+1])) {
+                        if ((start < szLine.Length-2) && isAlphanum(szLine[start+1])) {
                             start = start + 2;
                             while (start > 0 && isAlphanum(szLine[start-1]))
                                 start--;
@@ -566,9 +571,9 @@ namespace cnvs8addin {
                         //get the entire word
                         begin = start;
                         //we are scaning from 'begin' to i-1 and we want to stop at the space character after the word
-                        for(i = begin; i < szLine.Length-2 && isAlphanum(szLine[i+1]); i++);
-                        //if end position is less then begin position meaning that our word is at the end of line then take from begin to end
-                        if (i <= begin)
+                        for(i = begin; i < szLine.Length-1 && isAlphanum(szLine[i+1]); i++);
+                        //if end position is not past begin position because our word is at the end of line then take from begin to end
+                        if (i <= begin && begin >= szLine.Length-1)
                             i = (szLine.Length-1);
                     
                         szText="";
@@ -637,7 +642,7 @@ namespace cnvs8addin {
             }
             if (m_clientSocket != null) {
                 try {
-        		    Byte[]      byteDateLine = System.Text.Encoding.ASCII.GetBytes(sText);
+        		    Byte[]      byteDateLine = System.Text.Encoding.UTF8.GetBytes(sText);
                     if(m_clientSocket != null)
 					    m_clientSocket.Send(byteDateLine);
 				} catch(System.Net.Sockets.SocketException se) {
@@ -780,31 +785,31 @@ namespace cnvs8addin {
 	    private static extern int GetForegroundWindow();
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int AttachThreadInput(long idattach, long idattachto, long fAttach);
+	    private static extern int AttachThreadInput(int idattach, int idattachto, int fAttach);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int GetWindowThreadProcessId(long hwnd, long lpdwProcessid);
+	    private static extern int GetWindowThreadProcessId(IntPtr hwnd, IntPtr lpdwProcessid);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern bool IsIconic(long hwnd);
+	    private static extern bool IsIconic(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int ShowWindow(long hwnd, long SW_RESTORE);
+	    private static extern int ShowWindow(IntPtr hwnd, int SW_RESTORE);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int BringWindowToTop(long hwnd);
+	    private static extern int BringWindowToTop(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int SetForegroundWindow(long hwnd);
+	    private static extern int SetForegroundWindow(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int SetActiveWindow(long hwnd);
+	    private static extern int SetActiveWindow(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int SetFocus(long hwnd);
+	    private static extern int SetFocus(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int GetTopWindow(long hwnd);
+	    private static extern int GetTopWindow(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
 	    private static extern int GetActiveWindow();
@@ -830,28 +835,28 @@ namespace cnvs8addin {
 				return 1;
 			}
 
-			ret=AttachThreadInput(GetWindowThreadProcessId(hwcur, 0), GetWindowThreadProcessId(hWnd, 0), 1);
+			ret=AttachThreadInput(GetWindowThreadProcessId((IntPtr)hwcur, IntPtr.Zero), GetWindowThreadProcessId((IntPtr)hWnd, IntPtr.Zero), 1);
 
-			if(ret!=0) {
+			if(ret==0) {
 				return 0;
 			}
-			if (IsIconic(hWnd))
-				ShowWindow(hWnd, SW_RESTORE);
-			BringWindowToTop(hWnd);		//- working
+			if (IsIconic((IntPtr)hWnd))
+				ShowWindow((IntPtr)hWnd, SW_RESTORE);
+			BringWindowToTop((IntPtr)hWnd);		//- working
 
-			SetForegroundWindow(hWnd);
-			SetActiveWindow(hWnd);
-			SetFocus(hWnd);
-			SetForegroundWindow(hWnd);
+			SetForegroundWindow((IntPtr)hWnd);
+			SetActiveWindow((IntPtr)hWnd);
+			SetFocus((IntPtr)hWnd);
+			SetForegroundWindow((IntPtr)hWnd);
 
-			ret=AttachThreadInput(GetWindowThreadProcessId(hwcur, 0), GetWindowThreadProcessId(hWnd, 0), 0);
+			ret=AttachThreadInput(GetWindowThreadProcessId((IntPtr)hwcur, IntPtr.Zero), GetWindowThreadProcessId((IntPtr)hWnd, IntPtr.Zero), 0);
 
-			if(ret!=0) {
+			if(ret==0) {
 				return 0;
 			}
 
 			if(GetForegroundWindow()!=hWnd) {
-				ret=SetForegroundWindow(hWnd);
+				ret=SetForegroundWindow((IntPtr)hWnd);
 			}
 			return 1;
 		}

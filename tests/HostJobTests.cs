@@ -19,11 +19,11 @@ namespace cnvs8addin.Tests {
 		private readonly Host host = new Host();
 		private readonly TcpListener peer = new TcpListener(IPAddress.Loopback, 13680);
 		private Socket connection;
-		private readonly string file = Path.GetTempFileName();
+		private readonly string file = Path.Combine(Path.GetTempPath(), "na\u00efve-" + Guid.NewGuid().ToString("N") + ".txt");
 
 		public HostJobTests()
 		{
-			File.WriteAllText(file, "hello\nreturn counter;\n\tab\tcd\n");
+			File.WriteAllText(file, "hello\nreturn counter;\n\tab\tcd\nx = a[i];\n");
 			peer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			peer.Start();
 			host.Load(Host.AddInBeside("cnvs8addin.AddIn"));
@@ -45,22 +45,22 @@ namespace cnvs8addin.Tests {
 				connection = peer.AcceptSocket();
 				connection.ReceiveTimeout = 10000;
 			}
-			StringBuilder line = new StringBuilder();
+			MemoryStream line = new MemoryStream();
 			byte[] one = new byte[1];
 			while (connection.Receive(one) == 1 && one[0] != '\n')
-				line.Append((char)one[0]);
-			return line.ToString();
+				line.WriteByte(one[0]);
+			return Encoding.UTF8.GetString(line.ToArray());
 		}
 
 		// Sends the messages on one connection to the add-in, closes it, and waits for the add-in to close its end.
 		private static void Send(params string[] messages)
 		{
 			using (TcpClient client = new TcpClient("127.0.0.1", 13695)) {
-				byte[] bytes = Encoding.ASCII.GetBytes(string.Concat(messages));
+				byte[] bytes = Encoding.UTF8.GetBytes(string.Concat(messages));
 				client.GetStream().Write(bytes, 0, bytes.Length);
 				client.Client.Shutdown(SocketShutdown.Send);
 				client.ReceiveTimeout = 10000;
-				Assert.Equal(0, client.GetStream().Read(bytes, 0, 1));
+				Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
 			}
 		}
 
@@ -91,6 +91,9 @@ namespace cnvs8addin.Tests {
 		[Fact]
 		public void OpenMessageOpensTheFileAtLineAndColumnPlusOneInFront()
 		{
+			for (int i = 0; i < 10; i++)
+				Send(); // the peer connects for each message: more than ten connections are served
+			// Another window has the focus (the stand-in's start, or an earlier test's document).
 			Send("open\nFULLPATH\n" + file + "\nPOSITION\n2.5\n\n");
 
 			WaitFor(() => CursorAt(2, 6));
@@ -136,9 +139,12 @@ namespace cnvs8addin.Tests {
 			host.Click("retrieve");
 			host.Open(file, 3, 9, "");
 			host.Click("grep");
+			host.Open(file, 4, 7, ""); // a word of one character, between brackets
+			host.Click("grep");
 
 			Assert.Equal("retrieve {some text}", Received());
 			Assert.Equal("grep {cd}", Received());
+			Assert.Equal("grep {i}", Received());
 		}
 
 		[Fact]

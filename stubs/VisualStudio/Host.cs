@@ -1,7 +1,8 @@
 // Stand-in for Visual Studio, the host that loads the add-in: it does the host's part and no more.
 // It reads the .AddIn registration file, creates the class it names and calls it as Visual Studio
 // does: OnConnection (ext_cm_UISetup) and OnStartupComplete; then each line of standard input is a
-// toolbar click, "<command> <file> <line> <column> [selected text]"; at end of input, OnBeginShutdown.
+// toolbar click, "<command> <file> <line> <column> [selected text]"; at end of input, OnBeginShutdown
+// and OnDisconnection.
 // It prints what it does. Visual Studio itself can't run here.
 namespace VisualStudioStandIn {
 	using System;
@@ -75,6 +76,7 @@ namespace VisualStudioStandIn {
 		public void Shutdown()
 		{
 			((IDTExtensibility2)connect).OnBeginShutdown(ref custom);
+			((IDTExtensibility2)connect).OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
 		}
 
 		public static int Main(string[] args)
