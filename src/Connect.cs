@@ -572,8 +572,8 @@ namespace cnvs8addin {
                         begin = start;
                         //we are scaning from 'begin' to i-1 and we want to stop at the space character after the word
                         for(i = begin; i < szLine.Length-1 && isAlphanum(szLine[i+1]); i++);
-                        //if end position is not past begin position because our word is at the end of line then take from begin to end
-                        if (i <= begin && begin >= szLine.Length-1)
+                        //if our word begins at the end of line (or the line is empty) then take from begin to end
+                        if (begin >= szLine.Length-1)
                             i = (szLine.Length-1);
                     
                         szText="";
