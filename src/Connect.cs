@@ -165,7 +165,7 @@ namespace cnvs8addin {
                             badColor = Color.FromArgb((int)fullcolor);
                             bitmp.MakeTransparent(badColor);
 
-					        commandBarButton.Picture = (stdole.StdPicture)Support.ImageToIPicture((System.Drawing.Image)CreateTrans(image, replaceColor, backColor));
+					        commandBarButton.Picture = (stdole.StdPicture)Support.ImageToIPicture(CreateTrans(image, replaceColor, backColor));
 				        }
                     }
                     //Set up a server for communication with Code-Navigator.exe
@@ -385,8 +385,7 @@ namespace cnvs8addin {
 				//end receive...
 				iRx = theSockId.m_currentSocket.EndReceive(asyn);
 				char[]				    chars = new char[iRx +  1];
-				System.Text.Decoder	    d = mDecoder;
-				int					    charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
+				int					    charLen = mDecoder.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
 
             //Process block; ignore \r;
             //append data to current line; if end of line then command and reset;

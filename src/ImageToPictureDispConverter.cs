@@ -11,8 +11,7 @@ namespace cnvs8addin {
         }
         
         public IPictureDisp GetIPictureDispFromImage(Image objImage) {
-            IPictureDisp image = ((IPictureDisp)(AxHost.GetIPictureDispFromPicture(objImage)));
-            return image;
+            return (IPictureDisp)AxHost.GetIPictureDispFromPicture(objImage);
         }
     }
 }
