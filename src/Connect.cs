@@ -300,33 +300,33 @@ namespace cnvs8addin {
                     mdictData.Add(wholeMessage[ i ], wholeMessage[ i + 1 ]);
             }
 
-            int				        Position = 1;
-            int				        Position1 = 1;
+            int				        Line = 1;
+            int				        Column = 1;
             string 			        tmpPosition = "1.0";
             string                  filename = "";
 		    mdictData.TryGetValue("FULLPATH", out filename);
 		    mdictData.TryGetValue("POSITION", out tmpPosition);
             if (tmpPosition != null && tmpPosition.IndexOf('.') >= 0) {
                 string[]            strTmp = tmpPosition.Split('.');
-                Position = Convert.ToInt32(strTmp[ 0 ]);
-                Position1 = Convert.ToInt32(strTmp[ 1 ])+1;
+                Line = Convert.ToInt32(strTmp[ 0 ]);
+                Column = Convert.ToInt32(strTmp[ 1 ])+1;
             } else if (tmpPosition != null) {
-                Position = Convert.ToInt32(tmpPosition);
+                Line = Convert.ToInt32(tmpPosition);
             }
             
 		    bool							        Done = false;
 		    Documents						        Documents = _applicationObject.Documents;
 		    EnvDTE.Document 				        vsDocument = null;
-		    bool					                CacheORSolution = false;
+		    bool					                ProjectOrSolution = false;
             string[]                                proFiles = {".sln", ".vcproj", ".vbproj", ".vsproj", ".csproj", ".vdproj"};
             foreach(var Item in proFiles) {
 			    if (filename.ToLower().EndsWith(Item))
-				    CacheORSolution = true;
-			    if (CacheORSolution)
+				    ProjectOrSolution = true;
+			    if (ProjectOrSolution)
 				    break;
             }
             //patch 1 try to add project as project to solution if .vcproj/.csproj or other project file
-		    if (CacheORSolution)
+		    if (ProjectOrSolution)
             {
 			    try
                 {
@@ -347,18 +347,18 @@ namespace cnvs8addin {
 				    vsDocument = null;
 			    }
             }
-            if (!CacheORSolution && vsDocument == null) {
+            if (!ProjectOrSolution && vsDocument == null) {
     		    //patch 2 non project file so $(application.Documents.Open '{Filename}' 'Auto'
 			    vsDocument = Documents.Open(filename, "Auto", false);
             }
 
-            if (vsDocument != null && !CacheORSolution && !Done) {
+            if (vsDocument != null && !ProjectOrSolution && !Done) {
                 switch(vsDocument.Type) 
                 {
 			        case "Text" :
 					    TextSelection	    vsTextMove = (TextSelection) vsDocument.Selection;
 					    if(vsTextMove != null)
-						    vsTextMove.MoveTo(Position, Position1, false);
+						    vsTextMove.MoveTo(Line, Column, false);
 				        break;
 			        default :
 				        break;
@@ -641,9 +641,9 @@ namespace cnvs8addin {
             }
             if (m_clientSocket != null) {
                 try {
-        		    Byte[]      byteDateLine = System.Text.Encoding.UTF8.GetBytes(sText);
+        		    Byte[]      byteDataLine = System.Text.Encoding.UTF8.GetBytes(sText);
                     if(m_clientSocket != null)
-					    m_clientSocket.Send(byteDateLine);
+					    m_clientSocket.Send(byteDataLine);
 				} catch(System.Net.Sockets.SocketException se) {
     				MessageBox.Show("Problem connecting Code-Navigator, please try again!\n"+ se.Message, msApptitle);
 					CloseClientSocket();
@@ -793,7 +793,7 @@ namespace cnvs8addin {
 	    private static extern bool IsIconic(IntPtr hwnd);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
-	    private static extern int ShowWindow(IntPtr hwnd, int SW_RESTORE);
+	    private static extern int ShowWindow(IntPtr hwnd, int nCmdShow);
 
 	    [System.Runtime.InteropServices.DllImport("user32")]
 	    private static extern int BringWindowToTop(IntPtr hwnd);
