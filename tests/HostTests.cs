@@ -11,7 +11,7 @@ namespace cnvs8addin.Tests {
 	using Xunit;
 
 	// The add-in as the Visual Studio stand-in drives it, with the test as the peer program on its fixed ports.
-	public class HostJobTests : IDisposable
+	public class HostTests : IDisposable
 	{
 		[DllImport("user32")]
 		private static extern int GetForegroundWindow();
@@ -21,7 +21,7 @@ namespace cnvs8addin.Tests {
 		private Socket connection;
 		private readonly string file = Path.Combine(Path.GetTempPath(), "na\u00efve-" + Guid.NewGuid().ToString("N") + ".txt");
 
-		public HostJobTests()
+		public HostTests()
 		{
 			File.WriteAllText(file, "hello\nreturn counter;\n\tab\tcd\nx = a[i];\n");
 			peer.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
